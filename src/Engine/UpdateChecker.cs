@@ -12,8 +12,9 @@ public record UpdateInfo(Version Version, string DownloadUrl, string Notes);
 
 public static class UpdateChecker
 {
-    // Update feed hosted on the vendor website (version + link to the current installer).
-    public const string FeedUrl = "https://updates.example/version.json";
+    // Update feed hosted on the vendor website (version + link to the current installer);
+    // FILESYNCAPP_UPDATE_FEED may point it at this machine.
+    public static string FeedUrl => Environment.GetEnvironmentVariable("FILESYNCAPP_UPDATE_FEED") ?? "https://updates.example/version.json";
     /// <summary>
     /// Shared client with a six-second timeout, so an unreachable feed ends the check quickly.
     /// </summary>

@@ -264,7 +264,11 @@ public partial class MainWindow : Window
         Activate();
     }
 
-    private void CloseApp() => Application.Current.Shutdown();
+    private void CloseApp()
+    {
+        App.ReallyExiting = true;
+        Application.Current.Shutdown();
+    }
 
     protected override void OnClosing(CancelEventArgs e)
     {
@@ -312,7 +316,13 @@ public class SetupRow : INotifyPropertyChanged
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(p));
         }
     }
-    public bool IsCloud => Provider != "local";
+    public bool IsCloud
+    {
+        get => Provider != "local";
+        // Checking the box picks the first cloud provider, clearing it goes back to local; both go
+        // through Provider so that the same notifications are raised.
+        set { if (value != IsCloud) Provider = value ? RcloneEngine.CloudProviders.Keys.First() : "local"; }
+    }
     public string RightLabel => IsCloud
         ? (RcloneEngine.CloudProviders.TryGetValue(Provider, out var nm) ? nm : Provider) + " folder — connect and choose, or type a subfolder"
         : "Matching folder in the backup";
