@@ -55,9 +55,9 @@ public class LicenseWindow : Window
         panel.Children.Add(_status);
 
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0) };
-        var closeBtn = MakeBtn("Close", false);
+        var closeBtn = PreviewWindow.MakeBtn("Close", false);
         closeBtn.Click += (_, _) => DialogResult = false;
-        var activateBtn = MakeBtn("Activate", true);
+        var activateBtn = PreviewWindow.MakeBtn("Activate", true);
         activateBtn.Click += async (_, _) => await OnActivateAsync(activateBtn);
         buttons.Children.Add(closeBtn);
         buttons.Children.Add(new Border { Width = 10 });
@@ -89,16 +89,4 @@ public class LicenseWindow : Window
             activateBtn.IsEnabled = true;
         }
     }
-
-    private static Button MakeBtn(string text, bool primary) => new()
-    {
-        Content = text,
-        Width = primary ? 110 : 96,
-        Height = 32,
-        Background = Theme.Brush(primary ? "#0E7C66" : "#FFFFFF"),
-        Foreground = primary ? Brushes.White : Theme.Brush("#1A2530"),
-        BorderThickness = primary ? new Thickness(0) : new Thickness(1),
-        BorderBrush = Theme.Brush("#E3E2DC"),
-        Cursor = System.Windows.Input.Cursors.Hand,
-    };
 }

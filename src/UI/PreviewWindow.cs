@@ -160,7 +160,7 @@ public class PreviewWindow : Window
     /// Primary buttons are wider and filled with the accent color with no border; secondary ones
     /// are white with a one-unit border.
     /// </summary>
-    private static Button MakeBtn(string text, bool primary)
+    internal static Button MakeBtn(string text, bool primary)
     {
         var b = new Button
         {
