@@ -74,12 +74,11 @@ public static class RcloneEngine
             args.AddRange(["--backup-dir", pair.BackupDirLeft]);
 
         var run = await RunAsync(args, token);
-        if (run.Success) return run with { Output = run.Output + run.Error, Error = "" };
         var errors = Regex.Matches(run.Error, @"ERROR : (.*)").Select(m => m.Groups[1].Value.TrimEnd()).ToList();
         return run with
         {
             Output = run.Output + run.Error,
-            Error = errors.Count > 0 ? string.Join("\n", errors) : run.Error.Trim().Split('\n').Last(),
+            Error = run.Success ? "" : errors.Count > 0 ? string.Join("\n", errors) : run.Error.Trim().Split('\n').Last(),
         };
     }
 
@@ -200,8 +199,10 @@ public static class RcloneEngine
     }
 
     /// <summary>The remote is configured and answers a listing of its root within a short time.</summary>
-    public static async Task<bool> CloudReachableAsync(string provider) =>
-        (await RunAsync(["lsf", provider + ":", "--dirs-only", "--max-depth", "1"], CancellationToken.None, ProbeTimeout)).Success;
+    public static async Task<bool> CloudReachableAsync(string provider) => (await ListRootAsync(provider)).Success;
+
+    private static Task<RcloneResult> ListRootAsync(string provider) =>
+        RunAsync(["lsf", provider + ":", "--dirs-only", "--max-depth", "1"], CancellationToken.None, ProbeTimeout);
 
     public static Task<bool> CloudReachableAsync(SyncPair pair) => CloudReachableAsync(pair.RightRemoteName);
 
@@ -217,7 +218,7 @@ public static class RcloneEngine
         var created = await RunAsync(args, CancellationToken.None, ProbeTimeout);
         if (!created.Success) return (false, "The connection could not be set up:\n" + created.Error.Trim());
 
-        var probe = await RunAsync(["lsf", provider + ":", "--dirs-only", "--max-depth", "1"], CancellationToken.None, ProbeTimeout);
+        var probe = await ListRootAsync(provider);
         if (probe.Success) return (true, "Connected.");
         await RunAsync(["config", "delete", provider], CancellationToken.None);
         return (false, "Could not connect to the server — check the address, user name and password.\n\n" + probe.Error.Trim());

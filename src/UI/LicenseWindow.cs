@@ -41,12 +41,9 @@ public class LicenseWindow : Window
             Margin = new Thickness(0, 6, 0, 0),
             TextWrapping = TextWrapping.Wrap,
         });
-        panel.Children.Add(new TextBlock { Text = "License key", Foreground = Theme.Brush("#5A6672"), FontSize = 11.5, Margin = new Thickness(0, 14, 0, 4) });
-        _key.FontSize = 13;
+        panel.Children.Add(ReportIssueWindow.Label("License key"));
+        ReportIssueWindow.StyleBox(_key);
         _key.FontFamily = new FontFamily("Consolas");
-        _key.Background = Theme.Brush("#FFFFFF");
-        _key.BorderBrush = Theme.Brush("#E3E2DC");
-        _key.Padding = new Thickness(8, 6, 8, 6);
         panel.Children.Add(_key);
 
         _status.FontSize = 12;

@@ -265,7 +265,7 @@ public class ReportIssueWindow : Window
         }
     }
 
-    private static TextBlock Label(string text) => new()
+    internal static TextBlock Label(string text) => new()
     {
         Text = text,
         Foreground = Theme.Brush("#5A6672"),
@@ -273,7 +273,7 @@ public class ReportIssueWindow : Window
         Margin = new Thickness(0, 8, 0, 4),
     };
 
-    private static void StyleBox(TextBox tb)
+    internal static void StyleBox(TextBox tb)
     {
         tb.FontSize = 13;
         tb.Background = Theme.Brush("#FFFFFF");
