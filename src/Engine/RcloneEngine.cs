@@ -73,6 +73,11 @@ public static class RcloneEngine
             // both sides' replaced files go to the left-side folder; a cloud pair has none.
             args.AddRange(["--backup-dir", pair.BackupDirLeft]);
 
+        // A new cloud pair's remote root gets the left root's marker before its baseline, since a
+        // newer rclone checks access during --resync too.
+        if (resync && pair.RightIsCloud && !pair.Bootstrapped)
+            await RunAsync(["copy", pair.LeftPath, pair.RightPath, "--include", "/" + IdentityMarker], token);
+
         var run = await RunAsync(args, token);
         var errors = Regex.Matches(run.Error, @"ERROR : (.*)").Select(m => m.Groups[1].Value.TrimEnd()).ToList();
         return run with
@@ -125,8 +130,8 @@ public static class RcloneEngine
 
     /// <summary>
     /// Writes the marker into each local root that lacks it, only while the pair has no baseline:
-    /// a pair with a baseline never gets a marker back. A cloud root gets its marker from the
-    /// first run, which copies the left one across.
+    /// a pair with a baseline never gets a marker back. A cloud root gets its marker copied from
+    /// the left one, by rclone, before the first run or its preview (BisyncAsync).
     /// </summary>
     public static void EnsureIdentityMarkers(SyncPair pair)
     {

@@ -13,17 +13,9 @@ public class CloudSyncTests
         string served = TestSetup.NewDir();
         Directory.CreateDirectory(Path.Combine(served, "Backups"));
         int port = TestSetup.FreePort();
-        using var server = Process.Start(new ProcessStartInfo("rclone")
-        {
-            ArgumentList = { "serve", "sftp", served, "--addr", "127.0.0.1:" + port, "--user", "tester", "--pass", "secret", "--dir-cache-time", "0s" },
-        })!;
+        using var server = await ServeAsync(served, port);
         try
         {
-            for (int i = 0; i < 100; i++)
-            {
-                try { using var probe = new TcpClient("127.0.0.1", port); break; }
-                catch (SocketException) { await Task.Delay(100); }
-            }
             var fields = new Dictionary<string, string> { ["host"] = "127.0.0.1", ["port"] = port.ToString(), ["user"] = "tester", ["pass"] = "wrong" };
 
             var (refused, message) = await RcloneEngine.ConnectServerAsync("sftp", fields);
@@ -58,5 +50,47 @@ public class CloudSyncTests
         {
             server.Kill(true);
         }
+    }
+
+    [Fact]
+    public async Task FirstRunPreviewPutsTheMarkerIntoTheCloudRoot()
+    {
+        string served = TestSetup.NewDir();
+        Directory.CreateDirectory(Path.Combine(served, "Backups"));
+        int port = TestSetup.FreePort();
+        using var server = await ServeAsync(served, port);
+        try
+        {
+            var fields = new Dictionary<string, string> { ["host"] = "127.0.0.1", ["port"] = port.ToString(), ["user"] = "tester", ["pass"] = "secret" };
+            Assert.True((await RcloneEngine.ConnectServerAsync("sftp", fields)).Ok);
+            string local = TestSetup.NewDir();
+            File.WriteAllText(Path.Combine(local, "report.txt"), "r");
+            var pair = new SyncPair { Name = "New", LeftPath = local, RightPath = "sftp:Backups", VersionsDir = TestSetup.NewDir() };
+
+            RcloneEngine.EnsureIdentityMarkers(pair);
+            var preview = await RcloneEngine.DryRunBootstrapAsync(pair, CancellationToken.None);
+
+            Assert.True(preview.Success, preview.Error);
+            Assert.True(File.Exists(Path.Combine(served, "Backups", RcloneEngine.IdentityMarker)));
+            Assert.False(File.Exists(Path.Combine(served, "Backups", "report.txt")));
+        }
+        finally
+        {
+            server.Kill(true);
+        }
+    }
+
+    private static async Task<Process> ServeAsync(string served, int port)
+    {
+        var server = Process.Start(new ProcessStartInfo("rclone")
+        {
+            ArgumentList = { "serve", "sftp", served, "--addr", "127.0.0.1:" + port, "--user", "tester", "--pass", "secret", "--dir-cache-time", "0s" },
+        })!;
+        for (int i = 0; i < 100; i++)
+        {
+            try { using var probe = new TcpClient("127.0.0.1", port); break; }
+            catch (SocketException) { await Task.Delay(100); }
+        }
+        return server;
     }
 }
