@@ -136,7 +136,7 @@ public class SyncService : IDisposable
 
         // Second: recheck pairs that were waiting for their folder.
         foreach (var pair in _settings.Pairs.Where(p => p.Enabled &&
-                     p.State == PairState.DriveMissing))
+                     p.State == PairState.DriveMissing).ToList())
         {
             // The local left folder must exist before either kind of right side is checked.
             if (!Directory.Exists(pair.LeftPath)) continue;

@@ -28,9 +28,12 @@ public static class VersionStore
         if (!Directory.Exists(backupDir)) return;
 
         // Zero-padded fields run from year down to second, so the text order of these names
-        // matches time order, which ApplyRetention relies on.
-        string stamp = DateTime.Now.ToString("yyyy-MM-dd HHmmss");
-        string stampDir = Path.Combine(pair.VersionsDir, stamp, side);
+        // matches time order, which ApplyRetention relies on. A run in the same second as an
+        // earlier one takes the next free second, so the earlier copies are not in the way.
+        DateTime time = DateTime.Now;
+        string stampDir;
+        while (Directory.Exists(stampDir = Path.Combine(pair.VersionsDir, time.ToString("yyyy-MM-dd HHmmss"), side)))
+            time = time.AddSeconds(1);
 
         foreach (string file in Directory.EnumerateFiles(backupDir, "*", SearchOption.AllDirectories))
         {

@@ -253,12 +253,6 @@ namespace FileSyncApp.UI
                     (!row.IsCloud && vg.StartsWith(rg, StringComparison.OrdinalIgnoreCase)))
                 { Warn("The versions folder for '" + pname + "' must be OUTSIDE both synced folders."); return; }
 
-                // Created only after this row passed every check; the left-side and right-side
-                // subfolders sit next to each other under it.
-                Directory.CreateDirectory(versionsDir);
-                Directory.CreateDirectory(Path.Combine(versionsDir, "left-side"));
-                Directory.CreateDirectory(Path.Combine(versionsDir, "right-side"));
-
                 var pair = new SyncPair
                 {
                     Name = pname,
@@ -268,9 +262,18 @@ namespace FileSyncApp.UI
                     Enabled = true,
                     Bootstrapped = false,
                 };
-                // Called only for local pairs.
-                if (!row.IsCloud) RcloneEngine.EnsureIdentityMarkers(pair);
                 created.Add(pair);
+            }
+            // Created only after every row passed every check, so a save that stops on a later
+            // row leaves nothing behind; the left-side and right-side subfolders sit next to each
+            // other under the versions folder.
+            foreach (var pair in created)
+            {
+                Directory.CreateDirectory(pair.VersionsDir);
+                Directory.CreateDirectory(Path.Combine(pair.VersionsDir, "left-side"));
+                Directory.CreateDirectory(Path.Combine(pair.VersionsDir, "right-side"));
+                // Called only for local pairs.
+                if (!pair.RightIsCloud) RcloneEngine.EnsureIdentityMarkers(pair);
             }
             // Reached only when every filled row passed, so the caller never sees a partial set.
             PairsCreated.AddRange(created);
