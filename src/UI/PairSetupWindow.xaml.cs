@@ -118,14 +118,13 @@ namespace FileSyncApp.UI
 
         private async void OnBrowseRight(object sender, RoutedEventArgs e)
         {
-            if (!(sender is Button b) || !(b.Tag is SetupRow row)) return;
+            if (!(sender is Button btn) || !(btn.Tag is SetupRow row)) return;
             // A cloud row's right side is a remote folder, so it is picked from the remote's own
             // listing rather than a local dialog.
             if (row.IsCloud)
             {
                 string provider = row.Provider;
                 string label = RcloneEngine.CloudProviders.TryGetValue(provider, out string l) ? l : provider;
-                var btn = (Button)sender;
                 object old = btn.Content;
                 // Disabled while awaiting so a second click can't start an overlapping check; the
                 // finally block restores content and state on every path, including the early
