@@ -127,8 +127,8 @@ public partial class MainWindow : Window
         {
             // Results go to the dialog unchanged; a sync is queued only when the dialog returns
             // true and SyncRequested is set, still inside the busy state.
-            var (ok, counts, cc, output) = await App.Service.PreviewAsync(pair);
-            var win = new PreviewWindow(this, pair, ok, counts, cc, output);
+            var (ok, copied, deleted, detail) = await App.Service.PreviewAsync(pair);
+            var win = new PreviewWindow(this, pair, ok, copied, deleted, detail);
             if (win.ShowDialog() == true && win.SyncRequested)
                 await App.Service.QueueSyncAsync(pair, "manual — after preview");
         }
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
         new VersionsWindow(pair) { Owner = this }.Show();
     }
 
-    private async void OnRemovePair(object sender, RoutedEventArgs e)
+    private void OnRemovePair(object sender, RoutedEventArgs e)
     {
         if ((sender as Button)?.Tag is not SyncPair pair) return;
         if (MessageBox.Show(this, $"Remove folder pair '{pair.Name}'?\nThe files and version history are NOT touched — only the sync configuration is removed.",
@@ -154,7 +154,6 @@ public partial class MainWindow : Window
         App.SaveAll();
         App.Service.RefreshWatchers();
         Refresh();
-        await Task.CompletedTask;
     }
 
     private async void OnSyncAll(object sender, RoutedEventArgs e)
