@@ -1,6 +1,6 @@
 namespace FileSyncApp.Engine;
 
 /// <summary>
-/// Statistik över vad en sync-loop gjorde.
+/// Counts of what one sync run did.
 /// </summary>
 public record SyncStats(int Copied, int Deleted, int Errors, string Detail);
